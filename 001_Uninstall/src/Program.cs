@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.Security.Principal;
+using Microsoft.Win32;
+
+namespace Uninstall
+{
+    class Program
+    {
+        static void Main()
+        {
+            ProcessStartInfo psi = new ProcessStartInfo();
+            psi.WindowStyle = ProcessWindowStyle.Hidden;
+            psi.CreateNoWindow = true;
+            psi.FileName = "msiexec";
+            psi.Arguments = "/x ";
+            // The product code is quoted so msiexec receives it as a single argument.
+            psi.Arguments += "\"" + GetProductCode() + "\"";
+
+            using (Process OsqlProcess = new Process())
+            {
+                OsqlProcess.StartInfo = psi;
+                // The process is started but not awaited, so Main returns before the uninstall
+                // finishes.
+                OsqlProcess.Start();
+            }
+        }
+
+        public static bool IsAdministrator()
+        {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            if (identity != null)
+            {
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
+                // Under UAC this checks the current token, so an unelevated administrator returns
+                // false.
+                return principal.IsInRole(WindowsBuiltInRole.Administrator);
+            }
+
+            return false;
+        }
+
+        public static string GetProductCode()
+        {
+            string is64BitOS;
+            if (Environment.Is64BitOperatingSystem)
+            {
+                is64BitOS = @"\Wow6432Node";
+            }
+            else
+            {
+                is64BitOS = string.Empty;
+            }
+
+            // On 64-bit Windows a 32-bit installer writes its keys under Wow6432Node, so the path
+            // becomes SOFTWARE\Wow6432Node\Fabrikam Vendor\...; on 32-bit Windows the segment is
+            // empty.
+            using (var hklm64 = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE{0}\Fabrikam Vendor\Fabrikam MFP Address Setup", is64BitOS))) {
+                return hklm64.GetValue("ProductCode").ToString();
+            }     
+        } 
+    }
+}
