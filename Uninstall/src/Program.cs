@@ -17,12 +17,12 @@ namespace Uninstall
             // The product code is quoted so msiexec receives it as a single argument.
             psi.Arguments += "\"" + GetProductCode() + "\"";
 
-            using (Process OsqlProcess = new Process())
+            using (Process msiexecProcess = new Process())
             {
-                OsqlProcess.StartInfo = psi;
+                msiexecProcess.StartInfo = psi;
                 // The process is started but not awaited, so Main returns before the uninstall
                 // finishes.
-                OsqlProcess.Start();
+                msiexecProcess.Start();
             }
         }
 
@@ -42,21 +42,21 @@ namespace Uninstall
 
         public static string GetProductCode()
         {
-            string is64BitOS;
+            string wow6432Node;
             if (Environment.Is64BitOperatingSystem)
             {
-                is64BitOS = @"\Wow6432Node";
+                wow6432Node = @"\Wow6432Node";
             }
             else
             {
-                is64BitOS = string.Empty;
+                wow6432Node = string.Empty;
             }
 
             // On 64-bit Windows a 32-bit installer writes its keys under Wow6432Node, so the path
             // becomes SOFTWARE\Wow6432Node\Fabrikam Vendor\...; on 32-bit Windows the segment is
             // empty.
-            using (var hklm64 = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE{0}\Fabrikam Vendor\Fabrikam MFP Address Setup", is64BitOS))) {
-                return hklm64.GetValue("ProductCode").ToString();
+            using (var productKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE{0}\Fabrikam Vendor\Fabrikam MFP Address Setup", wow6432Node))) {
+                return productKey.GetValue("ProductCode").ToString();
             }     
         } 
     }
