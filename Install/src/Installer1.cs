@@ -161,7 +161,7 @@ namespace Install
                 {
                     if (process != null)
                     {
-                        ((IDisposable)process).Dispose();
+                        process.Dispose();
                     }
                 }
             }
